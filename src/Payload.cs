@@ -182,10 +182,11 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
                 int s = imageStart;
                 Array.Copy(firmware, s, imageArray, 0, imageLength);
                 // This keeps the behaviour as written, where the Bitmap is built while the stream
-                // is open.
+                // is open. Image.FromStream rejects bad data at once, where Mono's Bitmap(Stream)
+                // would return a Bitmap that fails only when it is used.
                 using (var ms = new MemoryStream(imageArray))
                 {
-                    return new System.Drawing.Bitmap(ms);
+                    return (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
                 }
             }
             catch (Exception)

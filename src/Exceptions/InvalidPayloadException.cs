@@ -1,0 +1,11 @@
+using System;
+
+namespace DORROZO.FirmwareUpdater.Payloader.Core.Exceptions
+{
+    public class InvalidPayloadException : Exception
+    {
+        public InvalidPayloadException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace DORROZO.FirmwareUpdater.Payloader.Core.Exceptions
+{
+    public class MissingPayloadException : Exception
+    {
+        public MissingPayloadException(string message) : base(message)
+        {
+        }
+    }
+}
