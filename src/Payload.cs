@@ -181,13 +181,11 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
                 byte[] imageArray = new byte[imageLength];
                 int s = imageStart;
                 Array.Copy(firmware, s, imageArray, 0, imageLength);
-                // This keeps the behaviour as written, where the Bitmap is built while the stream
-                // is open. Image.FromStream rejects bad data at once, where Mono's Bitmap(Stream)
+                // GDI+ reads from the stream for as long as the Bitmap lives, so it is not disposed
+                // here. Image.FromStream rejects bad data at once, where Mono's Bitmap(Stream)
                 // would return a Bitmap that fails only when it is used.
-                using (var ms = new MemoryStream(imageArray))
-                {
-                    return (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
-                }
+                var ms = new MemoryStream(imageArray);
+                return (System.Drawing.Bitmap)System.Drawing.Image.FromStream(ms);
             }
             catch (Exception)
             {
