@@ -56,18 +56,18 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
             return BitConverter.ToInt32(lengthBytes,0 );
         }
 
-        private byte[] getPayloadBytes(byte[] buffer, int payloadLenght)
+        private byte[] getPayloadBytes(byte[] buffer, int payloadLength)
         {
-            var firmware = new byte[payloadLenght];
+            var firmware = new byte[payloadLength];
             // The firmware ends where the length field begins. For example, a 1000-byte file with
             // 900 firmware bytes starts at 1000-4-3-900 = 93.
-            var start = buffer.Length - 4 - PAYLOAD_IDENTIFIER.Length - payloadLenght;
+            var start = buffer.Length - 4 - PAYLOAD_IDENTIFIER.Length - payloadLength;
             // The marker byte just before the firmware confirms that the stored length fits the
             // file.
             var pStart = buffer[start - 1];
             if (pStart != PAYLOAD_START) 
                 throw new InvalidPayloadException(string.Format("Ungültiges Zeichen: PAYLOAD_START ({0})", pStart.ToString()));
-            Array.Copy(buffer, start, firmware, 0, payloadLenght);
+            Array.Copy(buffer, start, firmware, 0, payloadLength);
             return firmware;
         }
 
@@ -122,23 +122,23 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
 
         private System.Collections.Generic.List<byte[]> splitArray(byte[] arrayIn, int length)
         {
-            // isSingle is true when the length divides evenly, so no short tail packet is needed.
-            var isSingle = (arrayIn.Length % length) == 0;
+            // When the length divides evenly, no short tail packet is needed.
+            var dividesEvenly = (arrayIn.Length % length) == 0;
 
             var count = arrayIn.Length / length;
-            if (!isSingle)
+            if (!dividesEvenly)
                 count++;
             var array = new System.Collections.Generic.List<byte[]>();
             for (var i = 0; i < count; i++)
             {
-                var tmp = length;
+                var packetLength = length;
                 // Only the last packet may be short. For example, 40 bytes in 16-byte packets
                 // gives sizes 16, 16 and 8.
-                if (!isSingle && i == (count - 1))
-                    tmp = arrayIn.Length % length;
+                if (!dividesEvenly && i == (count - 1))
+                    packetLength = arrayIn.Length % length;
 
-                var newArray = new byte[tmp];
-                Array.Copy(arrayIn, (i * length), newArray, 0, tmp);
+                var newArray = new byte[packetLength];
+                Array.Copy(arrayIn, (i * length), newArray, 0, packetLength);
                 array.Add(newArray);
 
             }
