@@ -109,8 +109,8 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
 
             var firmware = new Firmware
             {
-                Name = firmwareName.Trim(new char[1]),
-                Version = firmwareVersion.Trim(new char[1]),
+                Name = firmwareName.Trim('\0'),
+                Version = firmwareVersion.Trim('\0'),
                 Revision = firmwareRevision,
                 Pagesize = firmwarePagesize,
                 Checksum = firmwareChecksum,
@@ -179,8 +179,7 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
                 var imageStart = BitConverter.ToInt32(new[] { firmware[42], firmware[43], firmware[44], firmware[45] }, 0);
                 var imageLength = BitConverter.ToInt32(new[] { firmware[46], firmware[47], firmware[48], firmware[49] }, 0);
                 byte[] imageArray = new byte[imageLength];
-                int s = imageStart;
-                Array.Copy(firmware, s, imageArray, 0, imageLength);
+                Array.Copy(firmware, imageStart, imageArray, 0, imageLength);
                 // GDI+ reads from the stream for as long as the Bitmap lives, so it is not disposed
                 // here. Image.FromStream rejects bad data at once, where Mono's Bitmap(Stream)
                 // would return a Bitmap that fails only when it is used.
@@ -194,7 +193,7 @@ namespace DORROZO.FirmwareUpdater.Payloader.Core
         }
 
         #region static
-        public static Payloader.Core.Firmware InjectPayload(string hostFile, string payloadFile)
+        public static Firmware InjectPayload(string hostFile, string payloadFile)
         {
             if (!File.Exists(hostFile))
                 throw new FileNotFoundException("Host File");
